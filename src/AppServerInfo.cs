@@ -142,9 +142,9 @@ namespace Brironix.ERPAnalyser.Detection
                         (serverInfo.DSN.IndexOf("PWD", StringComparison.InvariantCultureIgnoreCase) == -1 &&
                             serverInfo.DSN.IndexOf("PASSWORD", StringComparison.InvariantCultureIgnoreCase) == -1);
 
-                    // The overrides are only read when there are at least three segments, so a DSN
-                    // with a single override after the name is ignored.
-                    if (dsnArray.Length > 2)
+                    // The overrides are read whenever a segment follows the name, so a DSN with a
+                    // single override after the name uses it.
+                    if (dsnArray.Length > 1)
                     {
                         for (int i = 1; i < dsnArray.Length; i++)
                         {
