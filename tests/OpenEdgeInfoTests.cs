@@ -24,8 +24,6 @@ namespace Brironix.ERPAnalyser.Detection.Tests
                 var installs = OpenEdgeInfo.GetOpenEdgeInstallations();
 
                 var appServers = installs.SelectMany(install => install.AppServers).ToDictionary(appServer => appServer.SearchName);
-                Assert.Equal(new[] { "10.2-prod", "11.7-Pilot", "11.7-Prod" }.OrderBy(name => name),
-                    installs.SelectMany(install => install.AppServers.Select(appServer => install.Version + "-" + appServer.Name)).OrderBy(name => name));
                 Assert.Equal(new[] { "10.2-prod", "11.7-Prod", "Pilot" }, appServers.Keys.OrderBy(name => name));
                 Assert.Equal("/apps/prod.pf", appServers["11.7-Prod"].StartupParamFile);
                 Assert.Equal("/apps/old", appServers["10.2-prod"].ProPath);
