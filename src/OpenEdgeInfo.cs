@@ -377,7 +377,7 @@ namespace Brironix.ERPAnalyser.Detection
                 .Select(c => new
                 {
                     LogName = c.LogName,
-                    PFFile = c.PFFile.IndexOf("\"") > -1 ? c.PFFile.Substring(1, c.PFFile.IndexOf("\"", 1) - 1) : c.PFFile.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries)[0]
+                    PFFile = c.PFFile.StartsWith("\"") ? c.PFFile.Substring(1, c.PFFile.IndexOf("\"", 1) - 1) : c.PFFile.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()
                 })
                 .Distinct()
                 .ToArray();
@@ -395,9 +395,6 @@ namespace Brironix.ERPAnalyser.Detection
                 {
                     regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     rkProgress = regKey.OpenSubKey(RegKey);
-                }
-                else
-                {
                     installation.Is64Bit = true;
                 }
             }

@@ -69,9 +69,11 @@ namespace Brironix.ERPAnalyser.Detection.Tests
 
                 string dlc = sandbox.AddInstall("10.2", Sandbox.AppServer("Prod", "/apps/prod", "/apps/prod.pf") + Sandbox.AppServer("ProdProcessServer", "/x", "/x.pf"));
                 sandbox.StartAgent("Prod", "/apps/running.pf");
+                sandbox.StartAgent("Test", null);
 
                 var install = OpenEdgeInfo.Detect();
 
+                Assert.False(install.Is64Bit);
                 Assert.Equal("10.2", install.Version);
                 Assert.Equal(dlc, install.InstallPath);
                 var appServer = install.AppServers.Single();

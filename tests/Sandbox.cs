@@ -82,7 +82,8 @@ namespace Brironix.ERPAnalyser.Detection.Tests
         }
 
         /// <summary>
-        /// Starts a running AppServer agent: a copy of /bin/sh named _proapsv, with -logname and -pf.
+        /// Starts a running AppServer agent: a copy of /bin/sh named _proapsv, with -logname, -pf unless
+        /// the param file is null, and then a quoted -logfile.
         /// </summary>
         public void StartAgent(string logName, string paramFile)
         {
@@ -91,7 +92,8 @@ namespace Brironix.ERPAnalyser.Detection.Tests
             {
                 File.Copy("/bin/sh", agent);
             }
-            Start(agent, String.Format("-c \"sleep 60; :\" -logname {0} -pf \"{1}\"", logName, paramFile));
+            Start(agent, String.Format("-c \"sleep 60; :\" -logname {0}{1} -logfile \"{2}\"", logName,
+                paramFile == null ? "" : String.Format(" -pf \"{0}\"", paramFile), Path.Combine(Folder, logName + " server.log")));
         }
 
         /// <summary>
