@@ -148,9 +148,9 @@ namespace Brironix.ERPAnalyser.Detection
                     {
                         for (int i = 1; i < dsnArray.Length; i++)
                         {
-                            // Values that contain '=' split into more than two parts and are
-                            // skipped, as are keys with an empty value.
-                            var keyValue = dsnArray[i].Split(new [] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+                            // Only the first '=' separates the key, so a value may contain '='; keys
+                            // with an empty value are skipped.
+                            var keyValue = dsnArray[i].Split(new [] { "=" }, 2, StringSplitOptions.RemoveEmptyEntries);
 
                             if (keyValue.Length == 2)
                             {
@@ -203,9 +203,8 @@ namespace Brironix.ERPAnalyser.Detection
                         // after this check, so it is never parsed as a key.
                         if (odbcSection)
                         {
-                            // Splitting on every '=' keeps only the text up to a second '=', so
-                            // values containing '=' are cut short.
-                            var keyValue = fileDSNLine.Split('=');
+                            // Only the first '=' separates the key, so values may contain '='.
+                            var keyValue = fileDSNLine.Split(new [] { '=' }, 2);
                             if (keyValue.Length > 1)
                             {
                                 switch (keyValue[0].Trim().ToUpper())
