@@ -19,7 +19,7 @@ echo "MfgSys Company Name nvarchar" > "$root/catalog.txt"
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 0 "$root/catalog.txt" > "$root/sqlserver.log" &
 sqlserver=$!
 trap 'kill $sqlserver; rm -rf "$root"' EXIT
-until grep -q Listening "$root/sqlserver.log"; do sleep 0.2; done
+until grep -q Listening "$root/sqlserver.log"; do kill -0 $sqlserver; sleep 0.2; done
 port=$(sed -n 's/.*:\([0-9]*\)$/\1/p' "$root/sqlserver.log")
 
 registry="Microsoft.Win32.Registry.LocalMachine"
