@@ -332,8 +332,7 @@ namespace Brironix.ERPAnalyser.Detection
                 if (args[i] == '"')
                 {
                     var _chars = args.Skip(i + 1).TakeWhile(@char => @char != '"').ToArray();
-                    var _item = new String(_chars);
-                    yield return _item;
+                    yield return new String(_chars);
                     // Adds 2 to skip both quotes. An unterminated quote still pushes i past the
                     // end, which ends the loop.
                     i += _chars.Length + 2;
@@ -343,8 +342,7 @@ namespace Brironix.ERPAnalyser.Detection
                 //unquoted parameter
                 {
                     var _chars = args.Skip(i).TakeWhile(@char => !Char.IsWhiteSpace(@char)).ToArray();
-                    var _item = new String(_chars);
-                    yield return _item;
+                    yield return new String(_chars);
                     i += _chars.Length;
                     continue;
                 }
@@ -382,10 +380,8 @@ namespace Brironix.ERPAnalyser.Detection
                 .Distinct()
                 .ToArray();
 
-            string RegKey = OpenEdgeInfo.ProgressRegistryPath;
-
             RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            RegistryKey rkProgress = regKey.OpenSubKey(RegKey);
+            RegistryKey rkProgress = regKey.OpenSubKey(ProgressRegistryPath);
 
             // Only the 32-bit view is tried first; the 64-bit view is consulted only when no
             // 32-bit key exists.
@@ -394,7 +390,7 @@ namespace Brironix.ERPAnalyser.Detection
                 if (rkProgress == null)
                 {
                     regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    rkProgress = regKey.OpenSubKey(RegKey);
+                    rkProgress = regKey.OpenSubKey(ProgressRegistryPath);
                     installation.Is64Bit = true;
                 }
             }
@@ -408,7 +404,7 @@ namespace Brironix.ERPAnalyser.Detection
             // installpath value wins.
             foreach (string vr in rkProgress.GetSubKeyNames().OrderByDescending(r => r))
             {
-                RegistryKey rkVersion = regKey.OpenSubKey(string.Format("{0}\\{1}", RegKey, vr));
+                RegistryKey rkVersion = regKey.OpenSubKey(string.Format("{0}\\{1}", ProgressRegistryPath, vr));
                 if (rkVersion != null)
                 {
                     if (rkVersion.GetValueNames().Any(r => r.Equals("installpath", StringComparison.InvariantCultureIgnoreCase)))
