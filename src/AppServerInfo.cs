@@ -267,7 +267,7 @@ namespace Brironix.ERPAnalyser.Detection
                 {
                     // The database is treated as Unicode if the script's output contains
                     // "nvarchar" anywhere.
-                    serverInfo.IsUnicode = Core.Utils.ExecuteSQLScript(dataSource, "IsUnicode").IndexOf("nvarchar") > -1; ;
+                    serverInfo.IsUnicode = Core.Utils.ExecuteSQLScript(dataSource, "IsUnicode").IndexOf("nvarchar") > -1;
                 }
                 catch (Exception ex)
                 {
