@@ -25,13 +25,9 @@ namespace Brironix.ERPAnalyser.Detection
         static IList<BrironixEnvironment> GetData()
         {
             // Each pair of OpenEdge installation and app server becomes one environment.
-            var preE10 = new BrironixEnvironment[]{ }.Concat(
-                from installation in OpenEdgeInfo.GetOpenEdgeInstallations()
-                from server in installation.AppServers
-                select Tuple.Create(installation, server)
-                into tuple
-                select new BrironixEnvironment(new PreE10Environment(tuple.Item1, tuple.Item2))
-                );
+            var preE10 = from installation in OpenEdgeInfo.GetOpenEdgeInstallations()
+                         from server in installation.AppServers
+                         select new BrironixEnvironment(new PreE10Environment(installation, server));
 
             IEnumerable<BrironixEnvironment> e10;
             if (EnvironmentSettings.ShowE10Environments)
